@@ -59,6 +59,9 @@ namespace Shadowsocks.Xaml {
             this.lab_RenewContent1.Content = I18N.GetString("Connect from anywhere in the world");
             this.lab_RenewContent2.Content = I18N.GetString("High speed,ultra secure,and easy to use");
             this.btn_ForgotPassword.Content = I18N.GetString("Forgot Password");
+            this.btn_Signup.Content = I18N.GetString("Sign Up");
+            this.SignupBtn.Content = I18N.GetString("Sign Up");
+            this.ManualUpdateBtn.Content = I18N.GetString("Manual Download");
         }
 
         /// <summary>

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Net;
+using Shadowsocks.Controller;
+using Shadowsocks.Model;
+using Shadowsocks.Properties;
+using Shadowsocks.Util;
+using Xunit;
+
+// The tests share gui-config.json and the temp folder beside the program.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Vallero.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void ConfigurationKeepsTerminalIdAcrossSaveAndLoad()
+        {
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gui-config.json"));
+            Configuration config = Configuration.Load();
+            Assert.False(string.IsNullOrEmpty(config.terminal_id));
+            config.email = "kept@example.com";
+            Configuration.Save(config);
+
+            Configuration loaded = Configuration.Load();
+            Assert.Equal(config.terminal_id, loaded.terminal_id);
+            Assert.Equal("kept@example.com", loaded.email);
+            Assert.Equal("1.0.0", loaded.currentVersion);
+        }
+
+        [Fact]
+        public void EmbeddedChnroutesSplitIntoAddressMaskPairs()
+        {
+            string[] entries = Utils.UnGzip(Resources.chnroutes_txt).Split('#');
+            Assert.NotEmpty(entries);
+            foreach (string entry in entries)
+            {
+                string[] pair = entry.Split('|');
+                Assert.Equal(2, pair.Length);
+                Assert.True(IPAddress.TryParse(pair[0], out _), entry);
+                Assert.True(IPAddress.TryParse(pair[1], out _), entry);
+            }
+        }
+
+        [Fact]
+        public void IsValidEmailAcceptsAnAddressAndRejectsOneWithoutADomain()
+        {
+            Assert.True(Utils.IsValidEmail("user@example.com"));
+            Assert.False(Utils.IsValidEmail("user@"));
+            Assert.False(Utils.IsValidEmail("user"));
+        }
+
+        [Fact]
+        public void FileManagerUnpacksFixLoginBat()
+        {
+            string script = Utils.GetTempPath() + "fix_login.bat";
+            FileManager.UncompressFile(script, Resources.fix_login_bat);
+            string text = File.ReadAllText(script);
+            Assert.Contains("ProxyEnable", text);
+            Assert.Contains("ipconfig /flushdns", text);
+        }
+    }
+}
