@@ -49,7 +49,10 @@ namespace Shadowsocks {
         protected override void OnStartup(StartupEventArgs e) {
             try {
                 Logging.OpenLogFile();
-                CheckSingleApp();
+                // Another copy was brought forward: the rest of the start, Startup included, is
+                // skipped.
+                if (CheckSingleApp())
+                    return;
                 _huc = new WelviVexController();
                 _config = _huc.GetCurrentConfiguration();
             }
@@ -60,10 +63,10 @@ namespace Shadowsocks {
         }
 
         /// <summary>
-        /// If another process with the same name is running, brings its window forward and shuts
-        /// this copy down with exit code -1.
+        /// If another process with the same name is running, brings its window forward, shuts
+        /// this copy down with exit code -1 and returns true.
         /// </summary>
-        private void CheckSingleApp() {
+        private bool CheckSingleApp() {
             Process current = Process.GetCurrentProcess();
             foreach (Process process in Process.GetProcessesByName(current.ProcessName)) {
                 if (process.Id != current.Id) {
@@ -77,12 +80,12 @@ namespace Shadowsocks {
                     else {
                         SwitchToThisWindow(process.MainWindowHandle, true);
                     }
-                    // Shutdown is asynchronous, so the Startup handler may still run after this
-                    // returns.
+                    // Shutdown is asynchronous, so the caller skips the rest of the start.
                     Current.Shutdown(-1);
-                    return;
+                    return true;
                 }
             }
+            return false;
         }
 
         /// <summary>
@@ -104,17 +107,18 @@ namespace Shadowsocks {
 
                 //自动登录
                 if (_config != null && _config.autoLogin && !string.IsNullOrEmpty(_config.email) && !string.IsNullOrEmpty(_config.password)) {
-                    // A failed automatic login shows its message and falls through to the login
-                    // window.
+                    // Only code 200 opens MainWindow. A failed automatic login falls through to
+                    // the login window, after showing the message of an exception.
                     try {
-                        _huc.Login(_config.email, _config.password);
-                        //显示阴影窗口
-                        MainWindow mw = new MainWindow(_huc);
-                        // Once MainWindow exists, closing it ends the application.
-                        Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
-                        Application.Current.MainWindow = mw;
-                        mw.Show();
-                        return;
+                        if (_huc.Login(_config.email, _config.password) == 200) {
+                            //显示阴影窗口
+                            MainWindow mw = new MainWindow(_huc);
+                            // Once MainWindow exists, closing it ends the application.
+                            Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
+                            Application.Current.MainWindow = mw;
+                            mw.Show();
+                            return;
+                        }
                     }
                     catch (Exception ex) {
                         MessageBox.Show(ex.Message);
