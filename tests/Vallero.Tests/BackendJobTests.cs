@@ -157,6 +157,10 @@ namespace Vallero.Tests
             Assert.Single(notices);
             Assert.Equal(5, notices[0].NoticeId);
             Assert.Equal("Newest", notices[0].NoticeTitle);
+
+            task = Controller("http://127.0.0.1:" + FreePort() + "/api").GetNoticeListVM(1);
+            task.Start();
+            Assert.Empty(await task);
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Threading;
 using Shadowsocks.Controller;
 using Shadowsocks.Model;
 using Shadowsocks.Properties;
@@ -49,6 +51,18 @@ namespace Vallero.Tests
             Assert.True(Utils.IsValidEmail("user@example.com"));
             Assert.False(Utils.IsValidEmail("user@"));
             Assert.False(Utils.IsValidEmail("user"));
+        }
+
+        /// <summary>
+        /// I18N reads the UI culture once, at its first call: no other test calls it.
+        /// </summary>
+        [Fact]
+        public void I18NTranslatesUnderATraditionalChineseCulture()
+        {
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("zh-TW");
+            Assert.Equal("連線", I18N.GetString("Connect"));
+            Assert.Equal("[公告]", I18N.GetString("[Announcement]"));
+            Assert.Equal("No such text", I18N.GetString("No such text"));
         }
 
         [Fact]
