@@ -1,5 +1,6 @@
-// Stand-in for the vendor's account backend, which can't be had here. It serves the calls of
-// shared/backend-api.md on http://127.0.0.1:PORT/api/ and computes every answer from the state
+// Stand-in for the vendor's account backend, which can't be had here. It answers the calls that
+// src/Controller/APIWelvivexWeb.cs makes (the Answer switch lists them) on
+// http://127.0.0.1:PORT/api/ and computes every answer from the state
 // that it reads from its JSON data file; what sign-up and /terminal change is kept in memory.
 // It answers unpaid: an account is paid only where the data file says so.
 // Usage: Backend.exe [port] [data-file], defaults 8081 and backend-data.json beside it.

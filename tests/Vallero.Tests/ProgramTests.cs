@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using Shadowsocks.Controller;
 using Shadowsocks.Model;
@@ -63,6 +64,23 @@ namespace Vallero.Tests
             Assert.Equal("連線", I18N.GetString("Connect"));
             Assert.Equal("[公告]", I18N.GetString("[Announcement]"));
             Assert.Equal("No such text", I18N.GetString("No such text"));
+        }
+
+        /// <summary>
+        /// Connect starts the helper that TouchWintunExeFile unpacks, and an update runs the updater
+        /// that UpdateVersion unpacks: each must be a program, not an empty file.
+        /// </summary>
+        [Fact]
+        public void ConnectAndUpdateUnpackTheirHelperPrograms()
+        {
+            string helper = Utils.GetTempPath("wintun.exe");
+            File.Delete(helper);
+            new Wintun().TouchWintunExeFile();
+            Assert.Equal("wintun", AssemblyName.GetAssemblyName(helper).Name);
+
+            string updater = Utils.GetTempPath("myupdater.exe");
+            FileManager.UncompressFile(updater, Resources.updater_exe);
+            Assert.Equal("myupdater", AssemblyName.GetAssemblyName(updater).Name);
         }
 
         [Fact]
