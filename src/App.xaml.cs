@@ -144,6 +144,8 @@ namespace Shadowsocks {
             }
             catch (Exception ex) {
                 Logging.LogUsefulException(ex);
+                // No window may be left open, and ShutdownMode may be explicit: end the process.
+                Application.Current.Shutdown(-1);
             }
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -29,6 +30,7 @@ namespace Shadowsocks.Controller
         private uint _localInterfaceIndex;
         private int _localMetric;
         private Process _tunProc;
+        private string _serverIp;
         public int LastServerIndex = -1;
         public int LastProxyMode = 1;
 
@@ -36,6 +38,11 @@ namespace Shadowsocks.Controller
         {
             // The helper is stopped before its routes are removed.
             BaseUtils.KillProcess("wintun");
+            if (_serverIp != null)
+            {
+                WinApiRouteManager.DeleteRoute(_serverIp, "255.255.255.255", _localGateway, _localInterfaceIndex);
+                _serverIp = null;
+            }
             if (wait)
             {
                 DelChnRoutes().Wait();
@@ -108,6 +115,7 @@ namespace Shadowsocks.Controller
 
         private void _startWintun(int mtu, string device, string proxy)
         {
+            _tunProc?.Dispose();
             _tunProc = new Process();
             _tunProc.StartInfo.Arguments = string.Format("-mtu {0} -device {1} -loglevel {2} -proxy {3}", mtu, device, "silent", proxy);
             _tunProc.StartInfo.FileName = Utils.GetTempPath("wintun.exe");
@@ -164,9 +172,9 @@ namespace Shadowsocks.Controller
                 int ServerIndex = config.index;
                 bool GlobalMode = config.sysProxyMode == (int)ProxyMode.Global;
 
-                // Only the first resolved address is used, and it goes into both the host route
-                // and the helper's proxy URL so the two agree.
-                var ip_address = Dns.GetHostEntry(server.ip).AddressList[0].ToString();
+                // Only the first resolved IPv4 address is used, as the routes are IPv4, and it goes
+                // into both the host route and the helper's proxy URL so the two agree.
+                var ip_address = Dns.GetHostEntry(server.ip).AddressList.First(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToString();
                 string addr = "max://" + Convert.ToBase64String(paramdata) + ":" + server.password + "@" + ip_address + ":" + server.server_port.ToString();
 
 
@@ -176,6 +184,7 @@ namespace Shadowsocks.Controller
                 // This /32 route sends traffic to the proxy server out the local gateway rather
                 // than back into the tunnel.
                 WinApiRouteManager.AddRoute(ip_address, "255.255.255.255", _localGateway, _localInterfaceIndex, _localMetric);
+                _serverIp = ip_address;
                 _startWintun(1500, "wintun", addr);
 
                 // Poll up to 120 times at 100 ms, about 12 seconds, then carry on whether or not

@@ -29,6 +29,7 @@ namespace Shadowsocks.Model
                 errorDecodeTimes = errorDecodeTimes,
                 errorTimeoutTimes = errorTimeoutTimes,
                 totalUploadBytes = totalUploadBytes,
+                totalDownloadBytes = totalDownloadBytes,
                 avgDownloadBytes = totalConnectTimes > 0 ? totalDownloadBytes / totalConnectTimes : 0,
                 maxDownloadBytes = maxDownloadBytes,
                 avgConnectTime = totalConnectTimes > 0 ? totalConnectTime / totalConnectTimes : -1
@@ -44,6 +45,7 @@ namespace Shadowsocks.Model
         public long errorDecodeTimes;
         public long errorTimeoutTimes;
         public long totalUploadBytes;
+        public long totalDownloadBytes;
         public long avgDownloadBytes;
         public long maxDownloadBytes;
         public long avgConnectTime;

@@ -13,8 +13,8 @@ namespace Shadowsocks.Util
             interfaceIndex = 0;
             
             // This is a WMI API method, which is guarenteed on XP and above
-            var mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            var moc = mc.GetInstances();
+            using var mc = new ManagementClass("Win32_NetworkAdapterConfiguration");
+            using var moc = mc.GetInstances();
             foreach (ManagementObject mo in moc)
             {
                 if (mo["DefaultIPGateway"] is string[] && System.Convert.ToBoolean(mo["ipEnabled"]))
@@ -108,7 +108,7 @@ namespace Shadowsocks.Util
                     {
                         using (ManagementBaseObject setMetric = objMO.GetMethodParameters("SetIPConnectionMetric"))
                         {
-                            setMetric["IPConnectionMetric"] = new[] {metric};
+                            setMetric["IPConnectionMetric"] = (uint) metric;
                             objMO.InvokeMethod("SetIPConnectionMetric", setMetric, null);
                         }
                     }

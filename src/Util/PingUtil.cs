@@ -9,7 +9,7 @@ namespace Shadowsocks.Util
         public static int Ping(string server)
         {
             int ret_delay = 0;
-            Ping ping_svr = new Ping();
+            using Ping ping_svr = new Ping();
             try
             {
                 PingReply reply = ping_svr.Send(server, timeout);

@@ -314,9 +314,9 @@ namespace Shadowsocks.Xaml {
         }
 
         private void btn_customer_service_Click(object sender, RoutedEventArgs e) {
-            // The email is added to supportUrl without encoding. Only absolute http or https
-            // results are opened.
-            string url = _config.supportUrl + "&user_email=" + _config.email;
+            // The email is added to supportUrl URL-encoded. Only absolute http or https results
+            // are opened.
+            string url = _config.supportUrl + "&user_email=" + System.Net.WebUtility.UrlEncode(_config.email);
             Uri uri;
             if (Uri.TryCreate(url, UriKind.Absolute, out uri) &&
                 (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)) {

@@ -125,6 +125,7 @@ namespace Shadowsocks.Xaml
                     {
                         _huc.Stop(false);
                         _stopTimer();
+                        _notifyIcon.Dispose();
                         MessageBox.Show(result.Result.message);
                         Application.Current.Shutdown(0);
                     }
@@ -267,6 +268,7 @@ namespace Shadowsocks.Xaml
             _config.password = "";
             Configuration.Save(_config);
             _huc.Stop(false);
+            _notifyIcon.Dispose();
             // Restart starts the new process. The WPF shutdown then ends this one.
             System.Windows.Forms.Application.Restart();
             System.Windows.Application.Current.Shutdown();
@@ -276,6 +278,7 @@ namespace Shadowsocks.Xaml
         {
             Configuration.Save(_config);
             _huc.Stop(true);
+            _notifyIcon.Dispose();
             System.Windows.Application.Current.Shutdown(0);
         }
 
@@ -501,7 +504,7 @@ namespace Shadowsocks.Xaml
 
         private void btn_customer_service_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(this._config.supportUrl + "&user_email=" + _config.email);
+            Process.Start(this._config.supportUrl + "&user_email=" + System.Net.WebUtility.UrlEncode(_config.email));
         }
 
         /// <summary>

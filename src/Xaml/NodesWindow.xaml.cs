@@ -54,7 +54,7 @@ namespace Shadowsocks.Xaml
         /// <summary>
         /// The list is built in the background, then every server is pinged in a second task. A
         /// result under 500 counts as Online. Available is written from that background task.
-        /// UnLoadNodes clears the list, and the loop reads the list on every pass.
+        /// UnLoadNodes clears the list, and the loop goes on over the list it started with.
         /// </summary>
         public void LoadNodes()
         {
@@ -66,10 +66,11 @@ namespace Shadowsocks.Xaml
             {
                 Task __task = new Task(() =>
                 {
-                    for (int i = 0; i < this.AreaData.AreaList.Count; i++)
+                    var areaList = this.AreaData.AreaList;
+                    for (int i = 0; areaList != null && i < areaList.Count; i++)
                     {
-                        String available = WelviVexController.PingTwoTimes(this.AreaData.AreaList[i].ServerIp) < 500 ? I18N.GetString("Online") : I18N.GetString("Offline");
-                        this.AreaData.AreaList[i].Available = available;
+                        String available = WelviVexController.PingTwoTimes(areaList[i].ServerIp) < 500 ? I18N.GetString("Online") : I18N.GetString("Offline");
+                        areaList[i].Available = available;
                     }
                 });
                 __task.Start();
@@ -120,7 +121,7 @@ namespace Shadowsocks.Xaml
                 this.AreaData.AreaList[i].TotalConnecting = log.totalConnectTimes - log.totalDisconnectTimes;
                 this.AreaData.AreaList[i].AvgDownSpeed = FormatBytes(log.avgDownloadBytes);
                 this.AreaData.AreaList[i].MaxDownSpeed = FormatBytes(log.maxDownloadBytes);
-                this.AreaData.AreaList[i].TotalDownloadBytes = FormatBytes(log.totalUploadBytes);
+                this.AreaData.AreaList[i].TotalDownloadBytes = FormatBytes(log.totalDownloadBytes);
                 this.AreaData.AreaList[i].ErrorConnectTimes = log.errorConnectTimes + log.errorDecodeTimes;
                 this.AreaData.AreaList[i].ErrorTimeoutTimes = log.errorTimeoutTimes;
                 // A negative average is shown as "-". Otherwise it is divided by 1000 with integer
