@@ -125,7 +125,6 @@ namespace Shadowsocks.Xaml
                     {
                         _huc.Stop(false);
                         _stopTimer();
-                        _notifyIcon.Dispose();
                         MessageBox.Show(result.Result.message);
                         Application.Current.Shutdown(0);
                     }
@@ -237,6 +236,8 @@ namespace Shadowsocks.Xaml
             _cm.MenuItems.Add(I18N.GetString("Switch Account"), new EventHandler(ChangeAccount));
             _cm.MenuItems.Add(I18N.GetString("Exit"), new EventHandler(Exit));
             this._notifyIcon.ContextMenu = _cm;
+            // Every shutdown closes this window: the icon goes with it instead of staying in the tray.
+            this.Closed += (sender, e) => this._notifyIcon.Dispose();
         }
 
         private void notifyIcron_Click(object sender, System.Windows.Forms.MouseEventArgs e)
@@ -268,7 +269,6 @@ namespace Shadowsocks.Xaml
             _config.password = "";
             Configuration.Save(_config);
             _huc.Stop(false);
-            _notifyIcon.Dispose();
             // Restart starts the new process. The WPF shutdown then ends this one.
             System.Windows.Forms.Application.Restart();
             System.Windows.Application.Current.Shutdown();
@@ -278,7 +278,6 @@ namespace Shadowsocks.Xaml
         {
             Configuration.Save(_config);
             _huc.Stop(true);
-            _notifyIcon.Dispose();
             System.Windows.Application.Current.Shutdown(0);
         }
 
