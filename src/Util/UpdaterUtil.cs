@@ -63,16 +63,16 @@ namespace Shadowsocks.Util
                     Logging.LogUsefulException(e);
                 }
 
-                string __shAppPath = Utils.GetExecutablePath();
-                string __appPath = System.Windows.Forms.Application.StartupPath;
-                string __shRunShow = Path.GetFileName(__shAppPath);
+                string executablePath = Utils.GetExecutablePath();
+                string appPath = System.Windows.Forms.Application.StartupPath;
+                string executableName = Path.GetFileName(executablePath);
 
                 // Prepare the process to run
                 ProcessStartInfo start = new ProcessStartInfo();
 
                 start.WorkingDirectory = tempVersionPath;
                 start.FileName = "myupdater.exe";
-                start.Arguments = QuoteArgument(download_url) + " " + QuoteArgument(__appPath) + " " + QuoteArgument(__shRunShow);
+                start.Arguments = QuoteArgument(download_url) + " " + QuoteArgument(appPath) + " " + QuoteArgument(executableName);
                 start.WindowStyle = ProcessWindowStyle.Normal;
 
                 // Run the external process

@@ -70,10 +70,10 @@ namespace Shadowsocks.Xaml {
         private void _initConfig() {
             var taskInitConfig = new Task<bool>(() => {
                 // A null response keeps the stored supportUrl. The task's result is always true.
-                SimpleJson.JsonObject reponse = APIWelvivexWeb.GetInitConfig(_config.baseApiUrl);
+                SimpleJson.JsonObject response = APIWelvivexWeb.GetInitConfig(_config.baseApiUrl);
                 //save config
-                if (reponse != null) {
-                    _config.supportUrl = reponse["support_url"].ToString();
+                if (response != null) {
+                    _config.supportUrl = response["support_url"].ToString();
                     Configuration.Save(_config);
                 }
                 return true;
@@ -89,22 +89,22 @@ namespace Shadowsocks.Xaml {
         /// </summary>
         private void _checkUpdateVersion() {
             var taskCheckUpdate = new Task<bool>(() => {
-                SimpleJson.JsonObject reponse;
+                SimpleJson.JsonObject response;
                 UpdaterUtil.VersionNeedUpdate needUpdate;
                 // new Version throws on an empty or malformed currentVersion. The exception stays
                 // inside the task.
-                UpdaterUtil.NeedUpdate(_config.baseApiUrl, out needUpdate, out reponse, new Version(_config.currentVersion));
+                UpdaterUtil.NeedUpdate(_config.baseApiUrl, out needUpdate, out response, new Version(_config.currentVersion));
                 if (needUpdate == UpdaterUtil.VersionNeedUpdate.haveToUpdate) {
                     this.Dispatcher.Invoke(new Action(() => {
                         // The response is kept on UpdateBtn so update_Click can pass it to
                         // UpdaterUtil.UpdateVersion.
-                        UpdateBtn.Tag = reponse;
+                        UpdateBtn.Tag = response;
                     }));
                     this.VersionTitle.Dispatcher.Invoke(new Action(() => {
-                        this.VersionTitle.Content = I18N.GetString("Updates Found") + ": " + reponse["version"]?.ToString();
+                        this.VersionTitle.Content = I18N.GetString("Updates Found") + ": " + response["version"]?.ToString();
                     }));
                     this.VersionContent.Dispatcher.Invoke(new Action(() => {
-                        this.VersionContent.Content = reponse["description"];
+                        this.VersionContent.Content = response["description"];
                     }));
                     version_pop.Dispatcher.Invoke(new Action(() => {
                         version_pop.IsOpen = true;

@@ -230,7 +230,7 @@ namespace Shadowsocks.Xaml
         {
             this._notifyIcon.Icon = Properties.Resources.logo;
             this._notifyIcon.Visible = true;
-            this._notifyIcon.MouseClick += new System.Windows.Forms.MouseEventHandler(notifyIcron_Click);
+            this._notifyIcon.MouseClick += new System.Windows.Forms.MouseEventHandler(notifyIcon_Click);
             System.Windows.Forms.ContextMenu _cm = new System.Windows.Forms.ContextMenu();
             _cm.MenuItems.Add(I18N.GetString("Display Application"), new EventHandler(ShowWindows));
             _cm.MenuItems.Add(I18N.GetString("Switch Account"), new EventHandler(ChangeAccount));
@@ -240,7 +240,7 @@ namespace Shadowsocks.Xaml
             this.Closed += (sender, e) => this._notifyIcon.Dispose();
         }
 
-        private void notifyIcron_Click(object sender, System.Windows.Forms.MouseEventArgs e)
+        private void notifyIcon_Click(object sender, System.Windows.Forms.MouseEventArgs e)
         {
             if (e.Button == System.Windows.Forms.MouseButtons.Left)
             {
