@@ -62,9 +62,9 @@ namespace Shadowsocks.Xaml
             {
                 this.AreaData.AreaList = this._mw._huc.GenerateAreaListVM();
             });
-            _task.ContinueWith(Action =>
+            _task.ContinueWith(result =>
             {
-                Task __task = new Task(() =>
+                Task pingTask = new Task(() =>
                 {
                     var areaList = this.AreaData.AreaList;
                     for (int i = 0; areaList != null && i < areaList.Count; i++)
@@ -73,7 +73,7 @@ namespace Shadowsocks.Xaml
                         areaList[i].Available = available;
                     }
                 });
-                __task.Start();
+                pingTask.Start();
             });
             _task.Start();
         }
