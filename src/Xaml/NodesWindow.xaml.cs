@@ -110,11 +110,6 @@ namespace Shadowsocks.Xaml
         /// </summary>
         private void btn_server_status_Click(object sender, RoutedEventArgs e)
         {
-            ServerSpeedLogShow[] showLogs = new ServerSpeedLogShow[this._mw._config.configs.Count];
-            for (int i = 0; i < this._mw._config.configs.Count && i < showLogs.Length; i++)
-            {
-                showLogs[i] = this._mw._config.configs[i].ServerSpeedLog().Translate();
-            }
             for (int i = 0; i < this._mw._config.configs.Count; i++)
             {
                 var log = this._mw._config.configs[i].ServerSpeedLog().Translate();
@@ -148,8 +143,7 @@ namespace Shadowsocks.Xaml
             {
                 if (bytes >= 1024L * 1024 * 1024 * 990)
                 {
-                    // The exa branch is unreachable, because its threshold overflows long
-                    // arithmetic.
+                    // The exa branch holds from 990P up to the largest long.
                     if (bytes >= 1024L * 1024 * 1024 * 1024 * 1024 * 990)
                     {
                         return ((double)bytes / (1024.0 * 1024 * 1024 * 1024 * 1024 * 1024)).ToString("F3") + "E";
