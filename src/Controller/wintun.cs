@@ -118,7 +118,7 @@ namespace Shadowsocks.Controller
             _tunProc?.Dispose();
             _tunProc = new Process();
             _tunProc.StartInfo.Arguments = string.Format("-mtu {0} -device {1} -loglevel {2} -proxy {3}", mtu, device, "silent", proxy);
-            _tunProc.StartInfo.FileName = Utils.GetTempPath("wintun.exe");
+            _tunProc.StartInfo.FileName = WINTUN_EXE_FILE;
 
             TouchWintunExeFile();
             TouchWintunDllFile();
