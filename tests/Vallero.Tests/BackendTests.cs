@@ -14,14 +14,14 @@ using Xunit;
 namespace Vallero.Tests
 {
     /// <summary>
-    /// Each job goes through the program's own classes to the backend stand-in, which runs in
+    /// Each test goes through the program's own classes to the backend stand-in, which runs in
     /// this process on a free port with data that the test writes.
     /// </summary>
-    public class BackendJobTests : IDisposable
+    public class BackendTests : IDisposable
     {
         private readonly List<BackendServer> _backends = new List<BackendServer>();
 
-        public BackendJobTests()
+        public BackendTests()
         {
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gui-config.json"));
         }
